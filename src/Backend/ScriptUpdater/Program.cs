@@ -41,6 +41,9 @@ namespace ScriptUpdater
                 return 0;
             }
 
+            if (args.FirstOrDefault() == "--verify-config")
+                return ValidateConfigurationFromAttributes(args);
+
             if (args.Length < 6)
             {
                 Console.Error.WriteLine("Too few arguments provided to ScriptUpdater. Expected 5 (source extension, unity editor path, output path, configuration sources regex filter, file path mapping path and response file path ) got {0} ({1})",
