@@ -48,7 +48,9 @@ namespace APIUpdater.Framework.Configuration
 
     public class ConfigurationProvider(IEnumerable<Configuration> configurations, ConfigurationProvider fallback)
     {
-        public ConfigurationEntry Find(string id) => configurations.SelectMany(c => c.All).FirstOrDefault(e => e.Id == id) ?? fallback?.Find(id);
+        readonly ILookup<string, ConfigurationEntry> entries = configurations.SelectMany(c => c.All).ToLookup(e => e.Id);
+
+        public ConfigurationEntry Find(string id) => entries[id].FirstOrDefault() ?? fallback?.Find(id);
     }
 
     public static class DefaultConfiguration
