@@ -38,6 +38,7 @@ namespace ScriptUpdater.Tests
             var output = Directory.CreateTempSubdirectory().FullName;
             Environment.SetEnvironmentVariable("APIUPDATER_LOG_LEVEL", "debug");
             var (result, log) = Update(output, "UnityEngine");
+            Environment.SetEnvironmentVariable("APIUPDATER_LOG_LEVEL", null);
 
             Assert.Equal(0, result);
             Assert.Contains("(2/3 files)", log);
