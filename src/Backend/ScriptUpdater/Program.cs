@@ -85,14 +85,14 @@ namespace ScriptUpdater
 
         static int ValidateConfigurationFromAttributes(string[] args)
         {
-            var args2 = args.Skip(1);
-            if (!args2.Any())
+            var assemblyArguments = args.Skip(1);
+            if (!assemblyArguments.Any())
             {
                 Console.Error.WriteLine("Invalid arguments. Usage: ScriptUpdater --verify-config {path of assembly to check}");
                 return ReturnValues.InvalidCommandLineArguments;
             }
 
-            var pathToAssemblyToCheck = args2.ElementAt(0);
+            var pathToAssemblyToCheck = assemblyArguments.ElementAt(0);
             var factory = new ObsoleteAttributeBasedConfigurationFactory(pathToAssemblyToCheck, true, new string[0]);
             var validator = new ConfigurationValidator(factory.Configuration, new List<AssemblyDefinition>(), new[] { pathToAssemblyToCheck });
             if (validator.IsValid())
