@@ -38,7 +38,7 @@ namespace ScriptUpdater
             if (args.Length == 2 && args[0] == "--dump-config")
             {
                 DumpConfiguration(args[1]);
-                return 0;
+                return ReturnValues.Success;
             }
 
             if (args.FirstOrDefault() == "--verify-config")
@@ -98,7 +98,7 @@ namespace ScriptUpdater
             if (validator.IsValid())
             {
                 Console.WriteLine("configuration is OK!");
-                return 0;
+                return ReturnValues.Success;
             }
             Console.WriteLine("{0} invalid configuration found:", validator.InvalidEntries.Count());
             var previous = Console.ForegroundColor;
