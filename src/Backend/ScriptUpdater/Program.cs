@@ -31,7 +31,7 @@ namespace ScriptUpdater
         const byte ConfigurationSourcesFilterArgumentIndex = 3;
         const byte PathMappingsFilePathArgumentIndex = 4;
         const byte ResponseFileArgumentIndex = 5;
-        const byte LastValidArgumentIndex = 6;
+        const byte ExpectedArgumentCount = 6;
 
         internal static int Main(string[] args)
         {
@@ -44,7 +44,7 @@ namespace ScriptUpdater
             if (args.FirstOrDefault() == "--verify-config")
                 return ValidateConfigurationFromAttributes(args);
 
-            if (args.Length < 6)
+            if (args.Length < ExpectedArgumentCount)
             {
                 Console.Error.WriteLine("Too few arguments provided to ScriptUpdater. Expected 5 (source extension, unity editor path, output path, configuration sources regex filter, file path mapping path and response file path ) got {0} ({1})",
                     args.Length,
